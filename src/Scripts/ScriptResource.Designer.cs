@@ -51,19 +51,19 @@ namespace SelveNo.WebParts.Scripts {
         ///   Looks up a localized string similar to <script type="text/javascript">//<![CDATA[
         ///
         ///            if(typeof(_spBodyOnLoadFunctions) === "undefined" || _spBodyOnLoadFunctions === null)
-        ///			{
+        ///			{{
         ///				_spBodyOnLoadFunctions = []; 
-        ///			}
+        ///			}}
         ///
         ///			function {13} ()                
         ///			 {{                               
         ///					g_ViewIdToViewCounterMap = {{}}; 
-        ///					var ctx{12} = new ContextInfo();
+        ///					var ctx{11} = new ContextInfo();
         ///					var L_Menu_BaseUrl="{7}";
-        ///					var L_Menu_LCID = &quot;{0}&quot;;
+        ///					var L_Menu_LCID = &quot;1033&quot;;
         ///					var modulePath = &quot;&quot;;
         ///
-        ///					if (1033 == &quot;{0}&quot;)
+        ///					if (1033 == L_Menu_LCID)
         ///					{{
         ///						modulePath = &quot;initstrings&apos;+upd+&apos;initstrings1033.js&quot;;
         ///					[rest of string was truncated]&quot;;.
