@@ -183,7 +183,7 @@ namespace SelveNo.WebParts
             //For debugging
             writer.WriteLine("</ol>");
             TimeSpan executed = DateTime.Now.Subtract(this.startTime);
-            writer.Write("Time to render = " + executed.Milliseconds + " Milliseconds");
+            writer.Write("Time to render = " + (int)executed.TotalMilliseconds + " Milliseconds");
         }
     }
 }
