@@ -3,7 +3,7 @@
 # ./example/run.sh [PAGE [QUERY [FORM-DATA]]]
 set -e
 cd "$(dirname "$0")/.."
-if ! command -v mcs >/dev/null || [ ! -e /usr/lib/mono/4.5/System.Web.dll ]; then
+if ! dpkg -s mono-devel libmono-system-web4.0-cil >/dev/null 2>&1; then
   (apt-get update && apt-get install -y mono-devel libmono-system-web4.0-cil) >&2
 fi
 install -D -m 644 stubs/SharePoint/DOCICON.XML "/Common Files/Microsoft Shared/web server extensions/12/TEMPLATE/XML/DOCICON.XML"
