@@ -21,7 +21,7 @@
 </script>
 <html>
 <body>
-<form id="Page" runat="server">
+<form id="PageForm" runat="server">
     <selve:ConentQueryWithContextMenus ID="WP1" runat="server" ShowToolbar="true" ShowErrors="false" ListName="Shared Documents" DataFields="Title" CommonViewFields="FileRef,Text;"
         ListGuid="b0000000-0000-4000-8000-000000000001" WebUrl="http://localhost" />
     <selve:ContentQueryOverride ID="WP2" runat="server" />

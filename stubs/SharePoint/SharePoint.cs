@@ -82,6 +82,7 @@ namespace Microsoft.SharePoint
             Title = (string)list.Attribute("Title");
             SendToLocationName = (string)list.Attribute("SendToLocationName") ?? "";
             BaseType = Parse<SPBaseType>(list, "BaseType");
+            // The stand-in's lists are of the base templates: 100 for a list, 101 for a library.
             BaseTemplate = (SPListTemplateType)(100 + BaseType);
             RootFolder = new SPFolder { Url = (string)list.Attribute("Url") };
             DefaultView = new SPView { ID = (Guid)list.Attribute("DefaultView") };
