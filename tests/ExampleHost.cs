@@ -25,8 +25,9 @@ namespace SelveNo.WebParts.Tests
             string copy = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             foreach (string file in Directory.GetFiles(site, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(copy + file.Substring(site.Length)));
-                File.Copy(file, copy + file.Substring(site.Length));
+                string target = copy + file.Substring(site.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
             if (edit != null) File.WriteAllText(Path.Combine(copy, "Default.aspx"), edit(File.ReadAllText(Path.Combine(site, "Default.aspx"))));
             try

@@ -134,7 +134,8 @@ namespace Microsoft.SharePoint
             ParentList = list;
             ID = (int)item.Attribute("ID");
             Url = (string)item.Attribute("Url");
-            Title = (string)item.Attribute("Title") ?? Url.Substring(Url.LastIndexOf('/') + 1);
+            string name = Url.Substring(Url.LastIndexOf('/') + 1);
+            Title = (string)item.Attribute("Title") ?? name;
             CopySource = (string)item.Attribute("CopySource");
             ContentType = new SPContentType { Name = (string)item.Attribute("ContentType"), Id = (string)item.Attribute("ContentTypeId") };
             if (list.EnableModeration)
@@ -143,7 +144,7 @@ namespace Microsoft.SharePoint
             if (file != null)
             {
                 File = new SPFile {
-                    Name = Url.Substring(Url.LastIndexOf('/') + 1),
+                    Name = name,
                     IconUrl = (string)file.Attribute("IconUrl"),
                     ProgID = (string)file.Attribute("ProgID"),
                     CheckOutStatus = SPList.Parse<SPFile.SPCheckOutStatus>(file, "CheckOutStatus") };
