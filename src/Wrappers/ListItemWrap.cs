@@ -280,7 +280,8 @@ namespace SelveNo.WebParts.Wrappers
                 this.WebID =    new Guid(  dr["WebId"].ToString());
                 this.ListID = new Guid(    dr["ListId"].ToString());
                 this.ItemID = int.Parse(dr["ID"].ToString());
-                using (SPWeb web = site.OpenWeb(this.WebID))
+                // The web stays open, as ListItem's properties read it; ListWrap disposes it.
+                SPWeb web = site.OpenWeb(this.WebID);
                 {
                     SiteTitle = web.Title;
                     WebUrl = web.Url;

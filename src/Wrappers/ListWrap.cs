@@ -22,6 +22,8 @@ namespace SelveNo.WebParts.Wrappers
         private int listTemplate;
         private string listEditFormUrl;
         private string listDisplayFormUrl;
+        private string webUrl;
+        private string sendToLocationName;
 
 
         public int ListBaseType{get{return listBaseType;}}
@@ -30,7 +32,7 @@ namespace SelveNo.WebParts.Wrappers
         
 	    public string SendToLocationName
 	    {
-		    get { return list.SendToLocationName; }
+		    get { return sendToLocationName; }
 	    }
 
         public string ListEditFormUrl { get { return listEditFormUrl; } }
@@ -56,7 +58,7 @@ namespace SelveNo.WebParts.Wrappers
                         "{" + this.ListID.ToString() + "}",
                         ListRootFolder,
                         "/_vti_bin/owssvr.dll?CS=65001",
-                        list.ParentWeb.Url,
+                        webUrl,
                         "/_layouts/images/",
                         "/",
                         ListDisplayFormUrl,
@@ -91,8 +93,9 @@ namespace SelveNo.WebParts.Wrappers
                     listTemplate = item.ListItem.ParentList.BaseTemplate.GetHashCode();
                     listEditFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_EDITFORM].Url;
                     listDisplayFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
-                    // The parent web is disposed here, after the form URLs are read; list is still
-                    // referenced afterwards by ContextScriptBlock and SendToLocationName.
+                    webUrl = item.ListItem.ParentList.ParentWeb.Url;
+                    sendToLocationName = item.ListItem.ParentList.SendToLocationName;
+                    // The item's web is disposed here, once the values the script needs are read.
                     item.ListItem.ParentList.ParentWeb.Dispose();
                 }
 
