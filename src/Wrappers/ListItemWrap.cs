@@ -185,7 +185,7 @@ namespace SelveNo.WebParts.Wrappers
         public string DocType
         {
             get {
-                if (this.ListItem.File != null)
+                if ((ListItem != null) && (ListItem.File != null))
                 {
                     return (ListItem.File.ProgID);
                 }
@@ -200,7 +200,7 @@ namespace SelveNo.WebParts.Wrappers
         {
             get
             {
-                if (string.IsNullOrEmpty(ListItem.CopySource) == false)
+                if ((ListItem != null) && (string.IsNullOrEmpty(ListItem.CopySource) == false))
                 {
                     return (ListItem.CopySource);
                 }
@@ -211,7 +211,7 @@ namespace SelveNo.WebParts.Wrappers
         {
             get
             {
-                if (ListItem.ModerationInformation != null)
+                if ((ListItem != null) && (ListItem.ModerationInformation != null))
                 {
                     // Status is written as its integer value; "0" when there is no moderation
                     // information.
