@@ -25,6 +25,9 @@ namespace SelveNo.WebParts
     {
         private string errorText = "";
         private Dictionary<Guid, ListWrap> lists;
+        // The other web of a cross-site toolbar: the toolbar renders against it, so it is disposed
+        // when the part unloads.
+        private SPWeb toolbarWeb;
 
         #region Custom columns
 
@@ -92,10 +95,11 @@ namespace SelveNo.WebParts
                                 SPList list = web.Lists[new Guid(this.ListGuid)];
                                 SPContext ctx = SPContext.GetContext(httpContext, list.DefaultView.ID, list.ID, list.ParentWeb);
                                 toolBar.RenderContext = ctx;
+                                toolbarWeb = web;
                             }
                             finally
                             {
-                                if (web != null) web.Dispose();
+                                if ((web != null) && (web != toolbarWeb)) web.Dispose();
                             }
                         }
                         else
@@ -144,6 +148,12 @@ namespace SelveNo.WebParts
             {
                 writer.WriteLine("<p>" + errorText + "</p>");
             }
+        }
+
+        protected override void OnUnload(EventArgs e)
+        {
+            if (toolbarWeb != null) toolbarWeb.Dispose();
+            base.OnUnload(e);
         }
 
         public override Microsoft.SharePoint.WebPartPages.ToolPart[] GetToolParts()
