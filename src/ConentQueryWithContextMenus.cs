@@ -77,13 +77,13 @@ namespace SelveNo.WebParts
                         ViewToolBar toolBar = new ViewToolBar();
                         // When the query points at another web, the toolbar needs a context built
                         // for that web's URL rather than the current request.
-                        if (this.WebUrl != SPContext.Current.Web.Url)
+                        if (this.WebUrl != SPContext.Current.Web.ServerRelativeUrl)
                         {
                             //Special Case - Cross site query in default document library view
                             SPSite site = SPContext.Current.Site;
                             // A detached request and response are built only so
                             // SPContext.GetContext has an HttpContext for the other web's URL.
-                            HttpRequest req = new HttpRequest("", SPContext.Current.Site.Url + this.WebUrl, "");
+                            HttpRequest req = new HttpRequest("", SPContext.Current.Site.MakeFullUrl(this.WebUrl), "");
                             StringWriter sw = new StringWriter();
                             HttpResponse res = new HttpResponse(sw);
                             HttpContext httpContext = new HttpContext(req, res);

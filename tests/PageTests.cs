@@ -23,7 +23,7 @@ namespace SelveNo.WebParts.Tests
     {
         /// <summary>WP1 over every list of the site.</summary>
         private static readonly Lazy<string> AllLists = new Lazy<string>(() =>
-            Serve(page => page.Replace("ListGuid=\"" + Documents + "\" WebUrl=\"http://localhost\"", "")));
+            Serve(page => page.Replace("ListGuid=\"" + Documents + "\" WebUrl=\"/\"", "")));
 
         [Fact]
         public void RowsCarryTheCustomColumns()
@@ -62,7 +62,7 @@ namespace SelveNo.WebParts.Tests
         public void ToolbarShowsForTheCurrentWebAndForAnotherWeb()
         {
             Assert.Contains("<div class=\"ms-menutoolbar\">Shared Documents | http://localhost</div>", DefaultPage.Value);
-            string crossSite = Serve(page => page.Replace("WebUrl=\"http://localhost\"", "WebUrl=\"/projects\"").Replace(Documents, Tasks));
+            string crossSite = Serve(page => page.Replace("WebUrl=\"/\"", "WebUrl=\"/projects\"").Replace(Documents, Tasks));
             Assert.Contains("<div class=\"ms-menutoolbar\">Tasks | http://localhost/projects</div>", crossSite);
         }
 

@@ -23,7 +23,7 @@
 <body>
 <form id="PageForm" runat="server">
     <selve:ConentQueryWithContextMenus ID="WP1" runat="server" ShowToolbar="true" ShowErrors="false" ListName="Shared Documents" DataFields="Title" CommonViewFields="FileRef,Text;"
-        ListGuid="b0000000-0000-4000-8000-000000000001" WebUrl="http://localhost" />
+        ListGuid="b0000000-0000-4000-8000-000000000001" WebUrl="/" />
     <selve:ContentQueryOverride ID="WP2" runat="server" />
     <selve:ContentQueryOverrideBase ID="WP3" runat="server" />
     <asp:Panel ID="ToolPane" runat="server">

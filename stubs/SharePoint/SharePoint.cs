@@ -42,6 +42,7 @@ namespace Microsoft.SharePoint
 
         public SPWeb OpenWeb(Guid id) { return AllWebs.First(web => web.ID == id); }
         public SPWeb OpenWeb(string serverRelativeUrl) { return AllWebs.First(web => web.ServerRelativeUrl == serverRelativeUrl); }
+        public string MakeFullUrl(string serverRelativeUrl) { return new Uri(new Uri(Url), serverRelativeUrl).AbsoluteUri; }
     }
 
     public class SPWeb : IDisposable
