@@ -40,27 +40,40 @@ namespace Microsoft.SharePoint
             AllWebs = site.Elements("Web").Select(web => new SPWeb(this, web)).ToList();
         }
 
-        public SPWeb OpenWeb(Guid id) { return AllWebs.First(web => web.ID == id); }
-        public SPWeb OpenWeb(string serverRelativeUrl) { return AllWebs.First(web => web.ServerRelativeUrl == serverRelativeUrl); }
+        /// <summary>Each call opens a web object of its own, which its caller disposes.</summary>
+        public SPWeb OpenWeb(Guid id) { return new SPWeb(this, AllWebs.First(web => web.ID == id).element); }
+        public SPWeb OpenWeb(string serverRelativeUrl) { return new SPWeb(this, AllWebs.First(web => web.ServerRelativeUrl == serverRelativeUrl).element); }
         public string MakeFullUrl(string serverRelativeUrl) { return new Uri(new Uri(Url), serverRelativeUrl).AbsoluteUri; }
     }
 
+    /// <summary>A web object; once disposed, reading it throws.</summary>
     public class SPWeb : IDisposable
     {
-        public readonly Guid ID;
-        public readonly string Title, Url, ServerRelativeUrl;
-        public readonly Dictionary<Guid, SPList> Lists;
+        private readonly SPSite site;
+        internal readonly XElement element;
+        private readonly Dictionary<Guid, SPList> lists;
+        private bool disposed;
 
         internal SPWeb(SPSite site, XElement web)
         {
-            ID = (Guid)web.Attribute("ID");
-            Title = (string)web.Attribute("Title");
-            ServerRelativeUrl = (string)web.Attribute("Url");
-            Url = site.Url + ServerRelativeUrl.TrimEnd('/');
-            Lists = web.Elements("List").Select(list => new SPList(this, list)).ToDictionary(list => list.ID);
+            this.site = site;
+            element = web;
+            lists = web.Elements("List").Select(list => new SPList(this, list)).ToDictionary(list => list.ID);
         }
 
-        public void Dispose() { }
+        public Guid ID { get { return Open((Guid)element.Attribute("ID")); } }
+        public string Title { get { return Open((string)element.Attribute("Title")); } }
+        public string ServerRelativeUrl { get { return Open((string)element.Attribute("Url")); } }
+        public string Url { get { return site.Url + ServerRelativeUrl.TrimEnd('/'); } }
+        public Dictionary<Guid, SPList> Lists { get { return Open(lists); } }
+
+        private T Open<T>(T value)
+        {
+            if (disposed) throw new InvalidOperationException("The web object has been disposed.");
+            return value;
+        }
+
+        public void Dispose() { disposed = true; }
     }
 
     public class SPList
