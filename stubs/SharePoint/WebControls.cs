@@ -82,7 +82,7 @@ namespace Microsoft.SharePoint.Publishing.WebControls
             data.Columns.Add("ListId");
             data.Columns.Add("ID");
             data.Columns.Add("Title");
-            foreach (SPWeb web in SPContext.Current.Site.AllWebs.Where(w => string.IsNullOrEmpty(WebUrl) || WebUrl == w.ServerRelativeUrl || WebUrl == w.Url))
+            foreach (SPWeb web in SPContext.Current.Site.AllWebs.Where(w => string.IsNullOrEmpty(WebUrl) || WebUrl == w.ServerRelativeUrl))
                 foreach (SPList list in web.Lists.Values.Where(l => listId == null || l.ID == listId))
                     foreach (SPListItem item in list.Items.Concat(list.Folders))
                         data.Rows.Add(web.ID, list.ID, item.ID, item.Title);
