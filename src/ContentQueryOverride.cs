@@ -117,20 +117,20 @@ namespace SelveNo.WebParts
                 itemIndexCounter++;
                 dr[itemIndex] = itemIndexCounter;
 
-                ListItemWrap list = new ListItemWrap(dr, site);
+                ListItemWrap item = new ListItemWrap(dr, site);
 
-                dr[siteUrlData] = list.WebUrl;
-                dr[itemIconUrl] = list.ItemIconUrl;
-                dr[itemExtension] = list.ItemExtension;
-                dr[itemApplicationName] = list.ItemApplicationName;
-                dr[itemOpenMethod] = list.ItemOpenMethod;
-                dr[itemCheckedOut] = list.CheckedOut;
-                dr[itemCheckedOutUserID] = list.CheckedOutUserID;
+                dr[siteUrlData] = item.WebUrl;
+                dr[itemIconUrl] = item.ItemIconUrl;
+                dr[itemExtension] = item.ItemExtension;
+                dr[itemApplicationName] = item.ItemApplicationName;
+                dr[itemOpenMethod] = item.ItemOpenMethod;
+                dr[itemCheckedOut] = item.CheckedOut;
+                dr[itemCheckedOutUserID] = item.CheckedOutUserID;
 
-                dr[itemContentType] = list.ItemContentType;
-                dr[itemContentTypeID] = list.ItemContentTypeID;
+                dr[itemContentType] = item.ItemContentType;
+                dr[itemContentTypeID] = item.ItemContentTypeID;
 
-                ListWrap wrap = new ListWrap(list);
+                ListWrap wrap = new ListWrap(item);
 
                 // Only the first row seen from each list registers it, so context numbers are
                 // 1-based and follow first appearance. With ID "WP1" and rows from lists A, B, A,

@@ -253,13 +253,13 @@ namespace SelveNo.WebParts.Wrappers
                         }
                         if (extNode != null)
                         {
-                            string extension = "";
+                            string editCommand = "";
                             if (extNode.Attributes["EditText"] != null)
-                                extension = extNode.Attributes["EditText"].Value;
-                            extension += "|";
+                                editCommand = extNode.Attributes["EditText"].Value;
+                            editCommand += "|";
                             if (extNode.Attributes["OpenControl"] != null)
-                                extension += extNode.Attributes["OpenControl"].Value;
-                            return (extension);
+                                editCommand += extNode.Attributes["OpenControl"].Value;
+                            return (editCommand);
                         }
                     }
                     catch { }
