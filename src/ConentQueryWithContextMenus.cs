@@ -83,7 +83,7 @@ namespace SelveNo.WebParts
                             SPSite site = SPContext.Current.Site;
                             // A detached request and response are built only so
                             // SPContext.GetContext has an HttpContext for the other web's URL.
-                            HttpRequest req = new HttpRequest("", SPContext.Current.Site.MakeFullUrl(this.WebUrl), "");
+                            HttpRequest req = new HttpRequest("", site.MakeFullUrl(this.WebUrl), "");
                             StringWriter sw = new StringWriter();
                             HttpResponse res = new HttpResponse(sw);
                             HttpContext httpContext = new HttpContext(req, res);
@@ -139,8 +139,7 @@ namespace SelveNo.WebParts
                     // Lists whose wrapper had no list item have no title and get no script.
                     if (string.IsNullOrEmpty(l.Value.ListTitle) == false)
                     {
-                        string script = l.Value.ContextScriptBlock;
-                        writer.WriteLine(script);
+                        writer.WriteLine(l.Value.ContextScriptBlock);
                     }
                 }
             }
@@ -353,7 +352,7 @@ namespace SelveNo.WebParts
             this.toolPanelTable.Rows.Add(GetSeperatorRow());
             this.toolPanelTable.Rows.Add(GetDebuggingSettingsRow());
             this.toolPanelTable.Rows.Add(GetSeperatorRow());
-            return ((Control)this.toolPanelTable);
+            return this.toolPanelTable;
         }
 
         #region Tool Panel Rows

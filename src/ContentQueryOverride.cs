@@ -174,8 +174,7 @@ namespace SelveNo.WebParts
                     // hold a ScriptContextID.
                     if (!string.IsNullOrEmpty(list.Value.ListTitle))
                     {
-                        string listScript = list.Value.ContextScriptBlock;
-                        writer.WriteLine(listScript);
+                        writer.WriteLine(list.Value.ContextScriptBlock);
                     }
                 }
             }

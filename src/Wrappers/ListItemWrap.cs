@@ -35,19 +35,13 @@ namespace SelveNo.WebParts.Wrappers
         /// </summary>
         public string ItemUrl {
             get {
-                string webServerRelativeUrl = ListItem.Web.ServerRelativeUrl;
-
-              
-                return (webServerRelativeUrl + "/" + ListItem.Url);
+                return (ListItem.Web.ServerRelativeUrl + "/" + ListItem.Url);
             }
         }
 
         public string EncodedItemUrl {
             get {
-                string webServerRelativeUrl = ListItem.Web.ServerRelativeUrl;
-
-
-                return (SPEncode.UrlEncode( webServerRelativeUrl + "/" + ListItem.Url));
+                return (SPEncode.UrlEncode(ListItem.Web.ServerRelativeUrl + "/" + ListItem.Url));
             }
         }
 
