@@ -276,32 +276,30 @@ namespace SelveNo.WebParts.Wrappers
                 this.ItemID = int.Parse(dr["ID"].ToString());
                 // The web stays open, as ListItem's properties read it; ListWrap disposes it.
                 SPWeb web = site.OpenWeb(this.WebID);
+                SiteTitle = web.Title;
+                WebUrl = web.Url;
+                SPList list = web.Lists[this.ListID];
+                try
                 {
-                    SiteTitle = web.Title;
-                    WebUrl = web.Url;
-                    SPList list = web.Lists[this.ListID];
-                    try
+                    // If the lookup as a list item throws, the item is retried as a folder.
+                    this.ListItem = list.Items.GetItemById(this.ItemID);
+                    if (ListItem == null)
                     {
-                        // If the lookup as a list item throws, the item is retried as a folder.
-                        this.ListItem = list.Items.GetItemById(this.ItemID);
-                        if (ListItem == null)
-                        {
-                            // Deleting the row does not stop the code; the File access below then
-                            // throws and sends control to the folder lookup.
-                            dr.Delete();
-                        }
-                        if (this.ListItem.File == null)
-                            this.ItemType = SharePointItemType.ListItem;
-                        else
-                            this.ItemType = SharePointItemType.Document;
-                    }catch{
-                        this.ListItem = list.Folders.GetItemById(this.ItemID);
-                        if (ListItem == null)
-                        {
-                            dr.Delete();
-                        }
-                        this.ItemType = SharePointItemType.Folder;
+                        // Deleting the row does not stop the code; the File access below then
+                        // throws and sends control to the folder lookup.
+                        dr.Delete();
                     }
+                    if (this.ListItem.File == null)
+                        this.ItemType = SharePointItemType.ListItem;
+                    else
+                        this.ItemType = SharePointItemType.Document;
+                }catch{
+                    this.ListItem = list.Folders.GetItemById(this.ItemID);
+                    if (ListItem == null)
+                    {
+                        dr.Delete();
+                    }
+                    this.ItemType = SharePointItemType.Folder;
                 }
             }catch{}
         }
