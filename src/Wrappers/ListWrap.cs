@@ -82,23 +82,19 @@ namespace SelveNo.WebParts.Wrappers
             {
                 list = item.ListItem.ParentList;
                 ListID = item.ListID;
-                if (item.ListItem != null)
-                {
-                    ListRootFolder = item.ListItem.ParentList.RootFolder.Url;
-                    ListTitle = item.ListItem.ParentList.Title;
-                    SiteTitle = item.SiteTitle;
-                    // GetHashCode on these enums yields their underlying integer value, which the
-                    // script expects as a number.
-                    listBaseType = item.ListItem.ParentList.BaseType.GetHashCode();
-                    listTemplate = item.ListItem.ParentList.BaseTemplate.GetHashCode();
-                    listEditFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_EDITFORM].Url;
-                    listDisplayFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
-                    webUrl = item.ListItem.ParentList.ParentWeb.Url;
-                    sendToLocationName = item.ListItem.ParentList.SendToLocationName;
-                    // The item's web is disposed here, once the values the script needs are read.
-                    item.ListItem.ParentList.ParentWeb.Dispose();
-                }
-
+                ListRootFolder = item.ListItem.ParentList.RootFolder.Url;
+                ListTitle = item.ListItem.ParentList.Title;
+                SiteTitle = item.SiteTitle;
+                // GetHashCode on these enums yields their underlying integer value, which the
+                // script expects as a number.
+                listBaseType = item.ListItem.ParentList.BaseType.GetHashCode();
+                listTemplate = item.ListItem.ParentList.BaseTemplate.GetHashCode();
+                listEditFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_EDITFORM].Url;
+                listDisplayFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
+                webUrl = item.ListItem.ParentList.ParentWeb.Url;
+                sendToLocationName = item.ListItem.ParentList.SendToLocationName;
+                // The item's web is disposed here, once the values the script needs are read.
+                item.ListItem.ParentList.ParentWeb.Dispose();
             }
             else
             {
