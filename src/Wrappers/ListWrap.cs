@@ -89,9 +89,9 @@ namespace SelveNo.WebParts.Wrappers
                 // script expects as a number.
                 listBaseType = item.ListItem.ParentList.BaseType.GetHashCode();
                 listTemplate = item.ListItem.ParentList.BaseTemplate.GetHashCode();
-                listEditFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_EDITFORM].Url;
-                listDisplayFormUrl = item.ListItem.ParentList.ParentWeb.Url + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
                 webUrl = item.ListItem.ParentList.ParentWeb.Url;
+                listEditFormUrl = webUrl + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_EDITFORM].Url;
+                listDisplayFormUrl = webUrl + "/" + item.ListItem.ParentList.Forms[PAGETYPE.PAGE_DISPLAYFORM].Url;
                 sendToLocationName = item.ListItem.ParentList.SendToLocationName;
                 // The item's web is disposed here, once the values the script needs are read.
                 item.ListItem.ParentList.ParentWeb.Dispose();
